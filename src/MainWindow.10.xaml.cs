@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Ask Windows Hello to verify the user.
     /// </summary>
-    private async Task<bool> HelloVerifyAsync()
+    private async Task<bool> WindowsHello()
     {
         try
         {

@@ -33,7 +33,7 @@ namespace GarleTec
     public sealed partial class MainWindow
     {
         /// Ctrl+V: copied files are attached as they are; otherwise a clipboard picture is attached as a JPEG.
-        async System.Threading.Tasks.Task<bool> TryPasteAttachment()
+        async System.Threading.Tasks.Task<bool> PasteFiles()
         {
             // Returns true when the paste was handled, and also on failure, since a message has
             // already been shown.
@@ -63,7 +63,7 @@ namespace GarleTec
             catch (Exception ex) { App.Trace("paste " + ex); VoiceMsg("Couldn't paste that: " + ex.Message); return true; }
         }
 
-        async Task Attach_Click(object s, RoutedEventArgs e)
+        async Task PickFiles()
         {
             try
             {
@@ -77,6 +77,23 @@ namespace GarleTec
                 }
             }
             catch (Exception ex) { App.Trace("pick " + ex); VoiceMsg("Couldn't open that file: " + ex.Message); }
+        }
+
+        /// The question box's menu, in place of the box's own: Paste attaches copied files or a
+        /// picture first, and pastes text when there is neither.
+        MenuFlyout QMenu()
+        {
+            var menu = new MenuFlyout();
+            var cut = new MenuFlyoutItem { Text = "Cut" };
+            cut.Click += (_, _) => Q.CutSelectionToClipboard();
+            var copy = new MenuFlyoutItem { Text = "Copy" };
+            copy.Click += (_, _) => Q.CopySelectionToClipboard();
+            var paste = new MenuFlyoutItem { Text = "Paste" };
+            paste.Click += async (_, _) => { if (!await PasteFiles()) Q.PasteFromClipboard(); };
+            var attach = new MenuFlyoutItem { Text = "Attach a photo or PDF…" };
+            attach.Click += async (_, _) => await PickFiles();
+            foreach (var item in new MenuFlyoutItemBase[] { cut, copy, paste, new MenuFlyoutSeparator(), attach }) menu.Items.Add(item);
+            return menu;
         }
     }
 }

@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
             Title = "Delete this chat?",
             Content = "\"" + c.title + "\" will be removed permanently. The members of this chat, if any, will be notified that it was deleted, and so will you.",
             PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close,
-            XamlRoot = Content.XamlRoot, Background = Recede, Foreground = ForeB,
+            XamlRoot = Content.XamlRoot, Background = Card, Foreground = Ink,
         };
         if (await d.ShowAsync() != ContentDialogResult.Primary) return;
         convs.Remove(c); Store.DeleteFiles(c);
@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
         {
             Title = "Rename chat", Content = tb, PrimaryButtonText = "Rename", CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary, XamlRoot = Content.XamlRoot,
-            Background = Recede, Foreground = ForeB,
+            Background = Card, Foreground = Ink,
         };
         if (await d.ShowAsync() != ContentDialogResult.Primary) return;
         string t = (tb.Text ?? "").Trim();

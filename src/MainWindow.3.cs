@@ -43,7 +43,7 @@ namespace GarleTec
         /// Returns null on failure or cancel, an empty string when nothing was said, and otherwise
         /// the recognised text.
         /// </summary>
-        async Task<string?> HoldToTalk(bool untilDone = false)
+        async Task<string?> Listen(bool untilDone = false)
         {
             // Any provider other than "azure", including no settings loaded, falls back to Windows
             // dictation.
@@ -53,7 +53,7 @@ namespace GarleTec
                 try
                 {
                     VoiceMsg("Listening…", true);
-                    using var r = new SpeechRecognizer();
+                    using var r = new Windows.Media.SpeechRecognition.SpeechRecognizer();
                     await r.CompileConstraintsAsync();
                     var res = await r.RecognizeAsync();
                     VoiceMsg("");
@@ -166,7 +166,7 @@ namespace GarleTec
             catch (Exception e) { App.Trace("picture " + e.Message); }
         }
 
-        async void ShowDoc(MadeFile f)
+        async void OpenDoc(MadeFile f)
         {
             if (api == null) return;
             docUrl = api.Base + f.url;

@@ -25,6 +25,10 @@ public sealed partial class MainWindow : Window
     private static SolidColorBrush Mist = B(237, 241, 247);
     private static SolidColorBrush Line = B(227, 231, 239);
     private static SolidColorBrush Card = B(255, 255, 255);
+    // The rating buttons: a sent thumbs-down, and the hover tints of thumbs-up and thumbs-down.
+    private static SolidColorBrush Rose = B(225, 29, 72);
+    private static SolidColorBrush Mint = B(209, 245, 226);
+    private static SolidColorBrush Gold = B(250, 235, 196);
 
     private static readonly Regex TrailingStop = new Regex(@"[,.!?]?\s*(thanks|thank you)?,?\s*(that's all|that is all|bye|goodbye)\W*$", RegexOptions.IgnoreCase);
     private static readonly Regex StopWords = new Regex(@"^\W*(stop|stop talking|that's all|bye|goodbye|thanks,? that's all)\W*$", RegexOptions.IgnoreCase);

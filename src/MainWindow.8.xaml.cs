@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
 /// Sends the typed (or spoken) question with any attached files, shows
 /// the answer when it arrives and, for a spoken question, reads it out.
 /// </summary>
-async Task Ask(bool voice, bool alwaysSpeak) {
+async Task AskAsync(bool voice, bool alwaysSpeak = false) {
     StopSpeaking();
     string q = Q.Text.Trim();
     // && binds tighter than ||, so only a question with neither text nor files is dropped here.
@@ -75,7 +75,7 @@ async Task Ask(bool voice, bool alwaysSpeak) {
     // Follow-up questions look in the same places as the last answer did.
     var focus = (askAlsoFocus
             ?? cur.view.LastOrDefault(v => v.sources is { Count: > 0 })?.sources?.Select(s => s.id).ToList())
-        ?.Where(id => FocusInSystems(id, systems)).ToList();
+        ?.Where(InSystems(systems)).ToList();
     askAlsoFocus = null;
     // An empty list after filtering is sent as null.
     if (focus != null && focus.Count == 0) focus = null;
@@ -101,7 +101,7 @@ async Task Ask(bool voice, bool alwaysSpeak) {
 
     try {
         string token = await auth.Token();
-        JsonNode x = await api.ChatStream(token, cur.messages, focus, OnChatEvent, cts.Token, voice,
+        JsonNode x = await api.ChatStream(token, cur.messages, focus, LiveSink(), cts.Token, voice,
             voice ? MyLang() : null, sent.Count > 0 ? sent : null, systems);
         string reply = x["reply"]?.GetValue<string>() ?? "(no answer)";
         App.Trace($"answer: {clock.ElapsedMilliseconds} ms, {reply.Length} chars");
@@ -177,26 +177,5 @@ async Task Ask(bool voice, bool alwaysSpeak) {
         if (last != null && last.role == "bot" && !last.text.StartsWith("⚠") && !last.text.StartsWith("⏹"))
             await Speak(spokenFinal ?? last.text);
     }
-}
-
-async Task DeleteChat(Conversation c) {
-    var d = new ContentDialog {
-        Title = "Delete this chat?",
-        Content = "\"" + c.title + "\" will be removed from this PC. This can't be undone.",
-        PrimaryButtonText = "Delete",
-        CloseButtonText = "Cancel",
-        DefaultButton = ContentDialogButton.Close,
-        XamlRoot = Root.XamlRoot,
-        RequestedTheme = Root.RequestedTheme };
-    // Close is the default button, so Enter cancels; anything but Delete keeps the chat.
-    if (await d.ShowAsync() != ContentDialogResult.Primary) return;
-    convs.Remove(c);
-    if (me != null) Store.Save(me.upn, convs);
-    // Deleting the open chat replaces it with an empty one.
-    if (c == cur) {
-        cur = new Conversation();
-        Render();
-    }
-    RenderChats();
 }
 }

@@ -65,7 +65,7 @@ public sealed partial class MainWindow
         }
         catch (Exception e) { App.Trace("tts " + e); VoiceMsg("Couldn't read the answer aloud: " + e.Message, false); }
     }
-    static async Task<byte[]> LivePreviewAsync(Windows.Storage.Streams.IRandomAccessStream st)
+    static async Task<byte[]> Shrink(Windows.Storage.Streams.IRandomAccessStream st)
     {
         var d = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(st);
         // Capped at 1, so pictures only shrink: 4000x3000 gives 0.5 and 2000x1500.
@@ -102,7 +102,7 @@ public sealed partial class MainWindow
             if (c == cur) ChatTitle.Text = c.title;
         }
     }
-    async Task AboutApp()
+    async Task ShowAbout()
     {
         var ver = typeof(App).Assembly.GetName().Version?.ToString(3);
         // Shows the host only for an absolute URI, otherwise the raw setting.
@@ -112,9 +112,9 @@ public sealed partial class MainWindow
         var panel = new StackPanel { Spacing = 14, MinWidth = 380 };
         panel.Children.Add(new TextBlock { Text = $"Version {ver}", Foreground = Muted });
         var grid = new StackPanel { Spacing = 8 };
-        grid.Children.Add(hy("Signed in as", who));
-        grid.Children.Add(hy("Connected to", whereTo));
-        grid.Children.Add(hy("Voice", voice));
+        grid.Children.Add(InfoRow("Signed in as", who));
+        grid.Children.Add(InfoRow("Connected to", whereTo));
+        grid.Children.Add(InfoRow("Voice", voice));
         panel.Children.Add(grid);
         panel.Children.Add(new TextBlock { Text = "© " + DateTime.Now.Year + " Brightfield Learning Inc. · learnpane.example", Foreground = Muted, FontSize = 12 });
         var dlg = new ContentDialog { Title = "GarleTec for Windows", Content = panel, PrimaryButtonText = "Copy details", CloseButtonText = "Close", DefaultButton = ContentDialogButton.Close, XamlRoot = Root.XamlRoot, RequestedTheme = Root.RequestedTheme };

@@ -74,11 +74,10 @@ public sealed partial class MainWindow : Window
     string phase = "listening";
     readonly List<string> spokenRecent = new();
     DateTime speakEnd = DateTime.MinValue;
-    readonly List<byte[]> preBuf = new();
     string lastPartial = "";
     string consumed = "";
     readonly List<string> spokenThis = new();
-    readonly Queue<(string, System.Threading.Tasks.Task<byte[]>)> sayQ = new();
+    readonly Queue<(string text, System.Threading.Tasks.Task<byte[]>)> sayQ = new();
     readonly System.Threading.SemaphoreSlim playLock = new(1, 1);
     readonly List<Attachment> files = new();
     List<string> settingLangs = new();

@@ -104,6 +104,18 @@ public sealed partial class MainWindow : Window
         if (r != null) System.Threading.Tasks.Task.Run(async () => { try { await r.StopContinuousRecognitionAsync(); } catch { } r.Dispose(); });
     }
 
+    // The recognizer dropped while talking: start the session again, and after three restarts, or
+    // when starting fails, leave it to TalkLive's loop to switch to dictation.
+    async void ReconnectLive()
+    {
+        StopSession();
+        var t = ++restarts <= 3 ? await Live() : null;
+        if (!talking) return;
+        if (t != null && await StartSession(t)) { App.Trace("talk reconnected, restart " + restarts); return; }
+        liveBroke = true;
+        qReady?.TrySetResult(true);
+    }
+
     // Lowercase words with spoken numbers as digits, fillers dropped
     static string[] Words(string s) => Regex.Matches(NumFix(s.ToLowerInvariant()), @"[\p{L}\p{N}']+").Select(m => m.Value).Where(w => !Filler.IsMatch(w)).ToArray();
 
@@ -146,7 +158,7 @@ public sealed partial class MainWindow : Window
     {
         foreach (var v in cur.view) if (v.role == "bot") yield return v.text;
         // While an answer is underway, the part already spoken counts as well.
-        if (busy && spokeText.Length > 0) yield return spokeText;
+        if (busy && spokenThis.Count > 0) yield return string.Join(" ", spokenThis);
     }
     // Cuts leading echo: heard text that starts with a run of at least four words from one of Tut's recent answers
     string TutPrefix(string heard)
