@@ -12,11 +12,9 @@ namespace Microsoft.CognitiveServices.Speech
 
     public class SpeechConfig
     {
-        readonly Dictionary<PropertyId, string> properties = new();
-
         public static SpeechConfig FromAuthorizationToken(string token, string region) => new();
 
-        public void SetProperty(PropertyId id, string value) => properties[id] = value;
+        public void SetProperty(PropertyId id, string value) { }
     }
 
     public class AutoDetectSourceLanguageConfig
@@ -49,7 +47,6 @@ namespace Microsoft.CognitiveServices.Speech
         public event EventHandler<SpeechRecognitionCanceledEventArgs>? Canceled;
         public event EventHandler<SessionEventArgs>? SessionStarted;
         public event EventHandler<SessionEventArgs>? SessionStopped;
-        internal readonly List<string> Phrases = new();
         bool running;
 
         public SpeechRecognizer(SpeechConfig config, AutoDetectSourceLanguageConfig languages, AudioConfig audio) { }
@@ -79,10 +76,8 @@ namespace Microsoft.CognitiveServices.Speech
 
     public class PhraseListGrammar
     {
-        readonly SpeechRecognizer recognizer;
-        PhraseListGrammar(SpeechRecognizer r) { recognizer = r; }
-        public static PhraseListGrammar FromRecognizer(SpeechRecognizer r) => new(r);
-        public void AddPhrase(string phrase) => recognizer.Phrases.Add(phrase);
+        public static PhraseListGrammar FromRecognizer(SpeechRecognizer r) => new();
+        public void AddPhrase(string phrase) { }
     }
 
     /// <summary>Named by the window in a using alias only.</summary>
@@ -101,16 +96,12 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         public static PushAudioInputStream CreatePushStream(AudioStreamFormat format) => new();
     }
 
-    /// <summary>Holds what is written until it is closed; nothing reads it here.</summary>
+    /// <summary>Takes the audio written to it; with no service here, nothing reads it.</summary>
     public class PushAudioInputStream : AudioInputStream
     {
-        readonly MemoryStream buffer = new();
-        bool closed;
-        internal PushAudioInputStream() { }
-
-        public void Write(byte[] data) => Write(data, 0, data.Length);
-        public void Write(byte[] data, int offset, int count) { lock (buffer) if (!closed) buffer.Write(data, offset, count); }
-        public void Close() { lock (buffer) { closed = true; buffer.SetLength(0); } }
+        public void Write(byte[] data) { }
+        public void Write(byte[] data, int offset, int count) { }
+        public void Close() { }
     }
 
     public class AudioConfig
