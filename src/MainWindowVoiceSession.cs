@@ -247,8 +247,11 @@ public sealed partial class MainWindow : Window
         if (tw.Length >= cw.Length && tw.Take(cw.Length).SequenceEqual(cw))
         {
             var ms = Regex.Matches(t, @"[\p{L}\p{N}']+");
-            // Cuts just past the last consumed word in the original text.
-            return cw.Length >= ms.Count ? "" : t[ms[cw.Length].Index..];
+            // Cuts just past the last consumed word in the original text: at the first word whose
+            // preceding words are the consumed ones, as fillers, letter runs and digit groups make
+            // raw and compared word counts differ.
+            var cut = ms.FirstOrDefault(m => Words(t[..m.Index]).SequenceEqual(cw));
+            return cut == null ? "" : t[cut.Index..];
         }
         return t;
     }

@@ -47,7 +47,7 @@ public sealed class WrapPanel : Panel
         double y = 0;
         foreach (var (from, to, width, height) in rows)
         {
-            double rx = centre ? System.Math.Max(0, final.Width - width) : 0;
+            double rx = centre ? System.Math.Max(0, (final.Width - width) / 2) : 0;
             for (int i = from; i < to; i++)
             {
                 var s = Children[i].DesiredSize;
