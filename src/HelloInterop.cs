@@ -12,7 +12,7 @@ static class HelloInterop
     /// <summary>
     /// This is the activatable class id passed to RoGetActivationFactory.
     /// </summary>
-    const string VerifierCategory = "Windows.Security.Credentials.UI.UserConsentVerifier";
+    const string VerifierClassId = "Windows.Security.Credentials.UI.UserConsentVerifier";
 
     /// One verification, straight through the activation factory: the factory is fetched with
     /// RoGetActivationFactory for the interop interface, and the returned asynchronous operation
@@ -21,7 +21,7 @@ static class HelloInterop
     {
         // Both HSTRINGs are deleted in the outer finally on every path. The length is in UTF-16
         // chars, as WindowsCreateString expects.
-        Marshal.ThrowExceptionForHR(WindowsCreateString(VerifierCategory, VerifierCategory.Length, out var classId));
+        Marshal.ThrowExceptionForHR(WindowsCreateString(VerifierClassId, VerifierClassId.Length, out var classId));
         Marshal.ThrowExceptionForHR(WindowsCreateString(message, message.Length, out var msg));
         try
         {

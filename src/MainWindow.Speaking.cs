@@ -48,24 +48,24 @@ public sealed partial class MainWindow : Window
     /// <summary>Talking: a big round Tut avatar with a pulsing ring while you talk.</summary>
     private void TalkState(string s)
     {
-        var slow = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x2A, 0xA3, 0xE0));
+        var blue = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x2A, 0xA3, 0xE0));
         var gold = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xB8, 0x90, 0x2E));
         var speaking = s == "speaking";
         phase = s;
-        Ring1.Fill = Ring2.Fill = speaking ? gold : slow;
+        Ring1.Fill = Ring2.Fill = speaking ? gold : blue;
         Orb.BorderThickness = new Thickness(speaking ? 4 : 0);
         Orb.BorderBrush = gold;
 
         TalkLabel.Text = s == "listening" ? (muted ? "MUTED" : "LISTENING")
             : s == "thinking" ? "LOOKING IT UP" : "TUT IS SPEAKING";
-        TalkLabel.Foreground = speaking ? gold : s == "thinking" ? Muted : slow;
+        TalkLabel.Foreground = speaking ? gold : s == "thinking" ? Muted : blue;
         TalkHint.Text = s == "listening"
              ? "Your words appear as you speak · a short pause sends it"
              : s == "thinking" ? "Tut is asking your systems…"
              : "Just start talking: Tut stops and listens";
         foreach (UIElement child in TalkBars.Children)
             if (child is Microsoft.UI.Xaml.Shapes.Rectangle r)
-                r.Fill = speaking ? slow : Primary;
+                r.Fill = speaking ? blue : Primary;
 
         if (speaking) { speakAnim ??= MakeSpeakAnim(); speakAnim.Start(); }
         else speakAnim?.Stop();

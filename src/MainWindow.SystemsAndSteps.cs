@@ -109,12 +109,12 @@ public sealed partial class MainWindow : Window
     {
         // steps must hold at least one entry, since Last() throws on an empty list. The current
         // step is the last one still running, or else the last step of all.
-        var cur = steps.LastOrDefault(s => s.state == "running") ?? steps.Last();
+        var current = steps.LastOrDefault(s => s.state == "running") ?? steps.Last();
         // Once a total is known, the head lists the texts of the "tut:" steps, falling back to the
         // current step's text if there are none. A total of 12345 ms shows as "12.3 s".
         var head = totalMs is long total
-            ? $"{string.Join(" · ", steps.Where(s => s.id.StartsWith("tut:")).Select(s => s.text).DefaultIfEmpty(cur.text))} · {total / 1000d:0.0} s"
-            : cur.text;
+            ? $"{string.Join(" · ", steps.Where(s => s.id.StartsWith("tut:")).Select(s => s.text).DefaultIfEmpty(current.text))} · {total / 1000d:0.0} s"
+            : current.text;
 
         var list = new StackPanel { Spacing = 4, Visibility = Visibility.Collapsed, Margin = new Thickness(2, 4, 0, 0) };
         foreach (var step in steps)

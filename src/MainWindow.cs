@@ -369,11 +369,11 @@ public sealed partial class MainWindow : Window
         var url = server.Trim().TrimEnd('/');
         if (!url.StartsWith("http")) url = "https://" + url;
         var a = new Api(url);
-        var (tenant, cliente) = await a.Config();
+        var (tenant, clientId) = await a.Config();
         // api and auth change only after Config succeeds, so a bad server leaves the previous
         // connection in place.
         api = a;
-        auth = new Auth(tenant, cliente, Hwnd);
+        auth = new Auth(tenant, clientId, Hwnd);
         Store.Server = url;
     }
 

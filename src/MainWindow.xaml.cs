@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
     LiveToken? live; DateTime liveUntil;             // cached Live Talk grant, reused while valid
     SpeechRecognizer? rec;
     TaskCompletionSource<string?>? heard;            // single-shot (text-to-talk dictation + ASK AI Live fallback)
-    bool talking; MediaPlayer? player;                // Live Talk reply (stop-able via StopSpeech)
+    bool talking; MediaPlayer? player;                // Live Talk reply (stop-able via StopSpeaking)
     TaskCompletionSource<bool>? played;
     Storyboard? pulse;
     bool liveOff;

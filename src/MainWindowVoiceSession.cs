@@ -120,10 +120,10 @@ public sealed partial class MainWindow : Window
     static string[] Words(string s) => Regex.Matches(NumFix(s.ToLowerInvariant()), @"[\p{L}\p{N}']+").Select(m => m.Value).Where(w => !Filler.IsMatch(w)).ToArray();
 
     // Speech says numbers and names inconsistently - "f n o" and "fno" are the same word
-    static string NumFix0(string s) => Regex.Replace(Regex.Replace(s, @"(?<=\d)[,\u00A0 ](?=\d{3}\b)", ""), @"\bf\s*(&|and|n)\s*o\b", "fno", RegexOptions.IgnoreCase);
+    static string JoinSplitWords(string s) => Regex.Replace(Regex.Replace(s, @"(?<=\d)[,\u00A0 ](?=\d{3}\b)", ""), @"\bf\s*(&|and|n)\s*o\b", "fno", RegexOptions.IgnoreCase);
 
     // 1,000,000 and "one million" are the same thing - spoken numbers become digits for comparing
-    static string NumFix(string s) => Regex.Replace(NumFix0(s), @"\b(" + string.Join("|", NumWords) + @")\b", m => Array.IndexOf(NumWords, m.Value.ToLowerInvariant()).ToString(), RegexOptions.IgnoreCase);
+    static string NumFix(string s) => Regex.Replace(JoinSplitWords(s), @"\b(" + string.Join("|", NumWords) + @")\b", m => Array.IndexOf(NumWords, m.Value.ToLowerInvariant()).ToString(), RegexOptions.IgnoreCase);
 
     // One transcription error still counts; a second means a different word
     static bool Near(string a, string b)
