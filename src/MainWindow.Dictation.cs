@@ -129,10 +129,9 @@ namespace GarleTec
             if (talking) SetTalk("…"); else VoiceMsg("Writing down your words…");
             try
             {
-                var cloud = api!;
                 string tok = await auth.Token();
-                string t = (await cloud.SpeechText(tok, Wav(p))).Trim();
-                VoiceMsg(talking ? "" : "");
+                string t = (await api.SpeechText(tok, Wav(p))).Trim();
+                VoiceMsg("");
                 return t;
             }
             catch (Exception ex)

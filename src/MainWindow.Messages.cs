@@ -267,7 +267,7 @@ public sealed partial class MainWindow
             {
                 role = "bot",
                 text = reply,
-                pending = json["pending"] is JsonObject po ? JsonSerializer.Deserialize<Pending>((JsonNode)po) : null,
+                pending = json["pending"] is JsonObject po ? JsonSerializer.Deserialize<Pending>(po) : null,
                 @ref = json["ref"]?.GetValue<string>(),
             });
         }

@@ -35,8 +35,7 @@ public sealed partial class MainWindow
             string contentType;
             if (me?.app.speech.provider == "azure")
             {
-                var api = this.api;
-                var mp3 = await api!.SpeechAudio(await auth.Token(), text, MyVoice(), MyLang());
+                var mp3 = await api.SpeechAudio(await auth.Token(), text, MyVoice(), MyLang());
                 var mem = new Windows.Storage.Streams.InMemoryRandomAccessStream();
                 using (var w = new Windows.Storage.Streams.DataWriter(mem))
                 {

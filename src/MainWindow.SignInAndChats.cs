@@ -136,15 +136,14 @@ public sealed partial class MainWindow : Window
             if (c.pinned) row.Children.Add(new FontIcon { Glyph = "\uE718", FontSize = 11, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(new TextBlock { Text = c.title, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
             var menu = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-            var rn = c; // closure
             var mRename = new MenuFlyoutItem { Text = "Rename", Icon = new FontIcon { Glyph = "\uE8AC" } };
-            mRename.Click += async (_, _) => await RenameChat(rn);
+            mRename.Click += async (_, _) => await RenameChat(c);
             var mPin = new MenuFlyoutItem { Text = c.pinned ? "Unpin" : "Pin to top", Icon = new FontIcon { Glyph = c.pinned ? "\uE77A" : "\uE718" } };
-            mPin.Click += (_, _) => { rn.pinned = !rn.pinned; if (me != null) Store.Save(me.upn, convs); RenderChats(); };
+            mPin.Click += (_, _) => { c.pinned = !c.pinned; if (me != null) Store.Save(me.upn, convs); RenderChats(); };
             menu.Items.Add(mRename); menu.Items.Add(mPin);
             if (me?.app.allowDeleteChats == true)
-            {   var mDel = new MenuFlyoutItem { Text = "Delete", Icon = new FontIcon { Glyph = "\uE74D" }, Foreground = new SolidColorBrush(Color.FromArgb(255, 217, 45, 32)) };
-                mDel.Click += async (_, _) => await DeleteChat(rn);
+            {   var mDel = new MenuFlyoutItem { Text = "Delete", Icon = new FontIcon { Glyph = "\uE74D" }, Foreground = red };
+                mDel.Click += async (_, _) => await DeleteChat(c);
                 menu.Items.Add(new MenuFlyoutSeparator());
                 menu.Items.Add(mDel);
             }

@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
     {
         // Before the line is said, each database name is added once; after it, new names are
         // ignored.
-        if (acked || !askingNames.Contains(name)) if (!acked) { askingNames.Add(name); }
+        if (!acked && !askingNames.Contains(name)) askingNames.Add(name);
         // Only one 600 ms timer runs at a time, so names arriving within that window share a
         // single spoken line.
         if (acked || ackPending) return;

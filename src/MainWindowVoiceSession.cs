@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                     feed.Write(e.Buffer, 0, e.BytesRecorded);
                     var sum = 0.0;
                     // Little-endian 16-bit samples are summed as squares to get the RMS.
-                    for (var i = 0; i < e.BytesRecorded; i += 2) { var s = (short)(e.Buffer[i] | (e.Buffer[i + 1] << 8)); sum += (double)s * s; }
+                    for (var i = 0; i < e.BytesRecorded; i += 2) { var s = (short)(e.Buffer[i] | (e.Buffer[i + 1] << 8)); sum += s * s; }
                     // An RMS of 6000 or more fills the bar; 3000 gives 0.5. Math.Max avoids
                     // dividing by zero on an empty buffer.
                     DispatcherQueue.TryEnqueue(() => Level(Math.Min(1, Math.Sqrt(sum / Math.Max(1, e.BytesRecorded / 2)) / 6000)));
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
     {
         // Word positions index NumFix(heard). low below is the same string, so the cut lands on a
         // word boundary. The kept text keeps numbers as digits.
-        var hw = Regex.Matches(NumFix(heard), @"[\p{L}\p{N}']+").Cast<Match>().ToList();
+        var hw = Regex.Matches(NumFix(heard), @"[\p{L}\p{N}']+").ToList();
         if (hw.Count < 4) return heard;
         var hwl = hw.Select(m => m.Value.ToLowerInvariant()).ToList();
         var best = 0;
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
         bool Same(string a, string b) => a == b || (a.All(char.IsDigit) && b.Contains(a)) || (a.Length >= 3 && b.Length >= 4 && (b.StartsWith(a) || a.StartsWith(b))) || Near(a, b);
         if (tut.Count == 0) return heard;
         heard = NumFix(heard);
-        var hw = Regex.Matches(heard, @"[\p{L}\p{N}']+").Cast<Match>().ToList();
+        var hw = Regex.Matches(heard, @"[\p{L}\p{N}']+").ToList();
         // Punctuation alone counts as nothing heard.
         if (hw.Count == 0) return "";
         var words = hw.Select(m => m.Value.ToLowerInvariant()).ToList();
